@@ -30,7 +30,7 @@ class ConsoleApp
 
     public static void Main(String[] args)
     {
-        Console.WriteLine(Properties.Strings.Banner);
+        Console.WriteLine(Properties.Strings.Banner, GetOxygeneVersion());
         Console.WriteLine();
 
         // Accepts zero, one or two arguments. Three or more, or a lone "/?", prints usage and
@@ -152,8 +152,7 @@ class ConsoleApp
     /// <summary>
     /// Finds or adds the compiler element whose language starts with aLangName, case-insensitively,
     /// then overwrites its language, extension and type. If several entries match, the last one in
-    /// document order is updated and the others stay as they are. An existing compiler element
-    /// without a language attribute makes the lookup throw.
+    /// document order is updated and the others stay as they are.
     /// </summary>
     static void Upsert(String aLangName, XmlNode aCompilers, XmlDocument lXml, String lVersion)
     {
@@ -162,7 +161,7 @@ class ConsoleApp
         {
             // A prefix match, so "Oxygene" also matches an entry whose language is "OxygeneX", and
             // that entry is renamed to exactly "Oxygene".
-            if (lNode.Name == "compiler" && lNode.Attributes["language"].Value.ToLower().StartsWith(aLangName.ToLower()))
+            if (lNode.Name == "compiler" && ((XmlElement)lNode).GetAttribute("language").ToLower().StartsWith(aLangName.ToLower()))
             {
                 Console.WriteLine("Found " + aLangName + " entry, updating.");
                 lCompiler = lNode as XmlElement;
