@@ -154,7 +154,7 @@ class ConsoleApp
     /// then overwrites its language, extension and type. If several entries match, the last one in
     /// document order is updated and the others stay as they are.
     /// </summary>
-    static void Upsert(String aLangName, XmlNode aCompilers, XmlDocument lXml, String lVersion)
+    static void Upsert(String aLangName, XmlNode aCompilers, XmlDocument aXml, String aVersion)
     {
         XmlElement lCompiler = null;
         foreach (XmlNode lNode in aCompilers.ChildNodes)
@@ -170,13 +170,13 @@ class ConsoleApp
         if (lCompiler == null)
         {
             Console.WriteLine(Properties.Strings.AddingNewEntry, aLangName);
-            lCompiler = lXml.CreateElement("compiler");
+            lCompiler = aXml.CreateElement("compiler");
             aCompilers.AppendChild(lCompiler);
         }
 
         lCompiler.SetAttribute("language", aLangName);
         lCompiler.SetAttribute("extension", ".pas");
-        lCompiler.SetAttribute("type", String.Format("BranoMex.Oxygene.CodeDom.OxygeneCodeProvider, BranoMex.Oxygene.CodeModel, Version={0}, Culture=neutral, PublicKeyToken=3df3cad1b7aa5098", lVersion));
+        lCompiler.SetAttribute("type", String.Format("BranoMex.Oxygene.CodeDom.OxygeneCodeProvider, BranoMex.Oxygene.CodeModel, Version={0}, Culture=neutral, PublicKeyToken=3df3cad1b7aa5098", aVersion));
     }
 }
 }
