@@ -6,10 +6,8 @@ using System.Xml;
 using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security;
 
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 class ConsoleApp
 {
     static String GetOxygeneVersion()
